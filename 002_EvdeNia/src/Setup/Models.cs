@@ -1,0 +1,23 @@
+using System;
+using System.Text.Json.Serialization;
+
+namespace EvdeNia.Setup;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(EvdeNia.Contracts.ReleaseFeed))]
+[JsonSerializable(typeof(PackageDescriptor))]
+[JsonSerializable(typeof(HostJson))]
+[JsonSerializable(typeof(EvdeNia.Contracts.InstallProfile))]
+internal sealed partial class SetupJson : JsonSerializerContext { }
+
+/// <summary>
+/// Thrown for installer-specific failures; carries only a message, with no inner exception or error
+/// code.
+/// </summary>
+internal sealed class SetupException(string message) : Exception(message);
+
+/// <summary>
+/// Zip holds the package path or name, Version its version string, Signed whether its signature was
+/// verified.
+/// </summary>
+internal sealed record HostZip(string Zip, string Version, bool Signed);
