@@ -29,8 +29,3 @@ public sealed record InstallPorts(
 public sealed record InstallAcme(
     string? Directory = null,
     string? Email = null);
-
-public sealed record InstallUpdates(
-    string? Url = null,
-    bool? Enabled = null,
-    string? Channel = null);

@@ -22,7 +22,7 @@ try
     {
         HostState.Installed => await flow.InstalledMenuAsync(),
         HostState.Leftover => await flow.LeftoverMenuAsync(),
-        _ => await flow.InstallAsync(root, upgrade: false),
+        _ => await flow.InstallAsync(root, reuse: false),
     };
 }
 catch (OutdatedSetupException stale)

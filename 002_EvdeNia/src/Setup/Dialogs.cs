@@ -213,6 +213,68 @@ static partial class Dialogs
         return ptr;
     }
 
+    const int TDF_ALLOW_DIALOG_CANCELLATION = 0x0008, TDF_USE_COMMAND_LINKS = 0x0010;
+    const int TDCBF_OK_BUTTON = 0x0001, TDCBF_CANCEL_BUTTON = 0x0008;
+
+    /// <summary>
+    /// Native ids of the own buttons start here, so none of them can be taken for IDOK (1) or
+    /// IDCANCEL (2) while the Choice Ids are 1–4; the answer maps them back to the Choice Ids.
+    /// </summary>
+    const int FirstButtonId = 100;
+
+    static unsafe Answer ShowNative(string instruction, string? content,
+                                    IReadOnlyList<Choice> buttons, IReadOnlyList<Choice> radios,
+                                    string? verification, Icon icon, string? footer,
+                                    bool commandLinks, bool cancel, int defaultRadio)
+    {
+        var state = new NativeStrings { strings = [] };
+        try
+        {
+            // A command link shows its note as a second line; a radio shows it as the console does.
+            var nativeButtons = buttons.Select((b, i) => new Button
+            {
+                Id = FirstButtonId + i,
+                Text = Str(b.Note is null || !commandLinks ? b.Text : b.Text + "\n" + b.Note, ref state),
+            }).ToArray();
+            var nativeRadios = radios.Select(r => new Button
+            {
+                Id = r.Id,
+                Text = Str(r.Note is null ? r.Text : r.Text + " – " + r.Note, ref state),
+            }).ToArray();
+            fixed (Button* buttonArray = nativeButtons)
+            fixed (Button* radioArray = nativeRadios)
+            {
+                var config = new Config
+                {
+                    Size = (uint)sizeof(Config),
+                    Parent = GetConsoleWindow(),
+                    Flags = (commandLinks ? TDF_USE_COMMAND_LINKS : 0) | (cancel ? TDF_ALLOW_DIALOG_CANCELLATION : 0),
+                    CommonButtons = (buttons.Count == 0 ? TDCBF_OK_BUTTON : 0) | (cancel ? TDCBF_CANCEL_BUTTON : 0),
+                    MainIcon = (nint)icon,
+                    MainInstruction = Str(instruction, ref state),
+                    Content = Str(content, ref state),
+                    ButtonCount = (uint)nativeButtons.Length,
+                    Buttons = buttonArray,
+                    RadioCount = (uint)nativeRadios.Length,
+                    Radios = radioArray,
+                    DefaultRadio = defaultRadio >= 0 && defaultRadio < radios.Count ? radios[defaultRadio].Id : 0,
+                    VerificationText = Str(verification, ref state),
+                    Footer = Str(footer, ref state),
+                };
+                int button, radio, verified;
+                Marshal.ThrowExceptionForHR(TaskDialogIndirect(&config, &button, &radio, &verified));
+                // IDCANCEL, or the dialog closed, gives 0; IDOK only comes from the lone OK button.
+                var index = button - FirstButtonId;
+                return new(index >= 0 && index < buttons.Count ? buttons[index].Id : button == ButOk ? ButOk : 0,
+                           radio, verified != 0);
+            }
+        }
+        finally
+        {
+            foreach (var ptr in state.strings) Marshal.FreeHGlobal(ptr);
+        }
+    }
+
     public sealed record Choice(int Id, string Text, string? Note = null);
 
     /// <summary>Kết quả hộp thoại: nút, radio được chọn và hộp kiểm.</summary>

@@ -137,4 +137,3 @@ static class Machine
     }
 }
 record PackageDescriptor(string Product, string Version, string Sha256, long Size, string Signature, IReadOnlyList<string>? Signatures = null);
-record HostJson(string Version, int AgentPort = 5180);

@@ -3,13 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace EvdeNia.Setup;
 
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true)]
-[JsonSerializable(typeof(EvdeNia.Contracts.ReleaseFeed))]
-[JsonSerializable(typeof(PackageDescriptor))]
-[JsonSerializable(typeof(HostJson))]
-[JsonSerializable(typeof(EvdeNia.Contracts.InstallProfile))]
-internal sealed partial class SetupJson : JsonSerializerContext { }
-
 /// <summary>
 /// Thrown for installer-specific failures; carries only a message, with no inner exception or error
 /// code.

@@ -113,7 +113,7 @@ internal static class Packages
         // Storing the descriptor next to the zip lets Local verify the same package offline later.
         // It is written even when the download was skipped.
         await File.WriteAllTextAsync(zip + ".release.json", release.Descriptor);
-        return new HostZip(zip, release.Version, SignedByPublisher: true);
+        return new HostZip(zip, release.Version, Signed: true);
     }
 
     /// <summary>Bản kèm sẵn trong thư mục bộ cài: <paramref name="package"/> (tên cụ thể) hoặc gói version cao nhất.</summary>
@@ -127,7 +127,7 @@ internal static class Packages
         string descriptorFile = zip + ".release.json";
         // A zip without a descriptor is still accepted, but it is marked as not signed by the
         // publisher.
-        if (!File.Exists(descriptorFile)) return new HostZip(zip, VersionOf(zip), SignedByPublisher: false);   // gói tự xây – không chữ ký
+        if (!File.Exists(descriptorFile)) return new HostZip(zip, VersionOf(zip), Signed: false);   // gói tự xây – không chữ ký
         PackageDescriptor descriptor = Descriptor(File.ReadAllText(descriptorFile));
         FileInfo info = new(zip);
         // The file on disk must match the signed size and hash before the signature itself is
@@ -135,7 +135,7 @@ internal static class Packages
         if (descriptor.Product != "EvdeNia" || descriptor.Size != info.Length || !string.Equals(descriptor.Sha256, Sha256(zip), StringComparison.OrdinalIgnoreCase))
             throw new SetupException($"Gói {Path.GetFileName(zip)} không khớp tệp chữ ký đi kèm (hỏng khi chép?).");
         if (!VerifyDescriptor(descriptor)) throw new SetupException($"Chữ ký gói {Path.GetFileName(zip)} không hợp lệ với khóa nhà cung cấp.");
-        return new HostZip(zip, descriptor.Version, SignedByPublisher: true);
+        return new HostZip(zip, descriptor.Version, Signed: true);
     }
 
     /// <summary>Giải nén host.zip, trả thư mục chứa evdenia-release.json (có thể là thư mục con duy nhất trong gói).</summary>

@@ -174,6 +174,7 @@ sealed class SetupFlow
             return 0;
         }
         var host = Machine.Host(root);
+        var finalBackup = FinalBackupDirectory;
         // --yes means keep data with the checkbox counted as ticked; unattended purge is never
         // chosen here.
         var answer = options.Yes
@@ -181,7 +182,7 @@ sealed class SetupFlow
             : Dialogs.Pick("Gỡ EvdeNia",
                 $"EvdeNia {host.Version} ở {root}. Gỡ dừng mọi website trên máy này.",
                 [new Dialogs.Choice(1, "Giữ toàn bộ dữ liệu", "gỡ dịch vụ; site, database, sao lưu giữ nguyên – cài lại là chạy tiếp"),
-                 new Dialogs.Choice(2, "Xóa sạch", "xóa mọi site, database của site, sao lưu, chứng chỉ; sao lưu lần cuối database ra " + FinalBackupDirectory)],
+                 new Dialogs.Choice(2, "Xóa sạch", "xóa mọi site, database của site, sao lưu, chứng chỉ; sao lưu lần cuối database ra " + finalBackup)],
                 "Tôi hiểu các website trên máy này sẽ ngừng chạy",
                 "Gỡ cài đặt", Dialogs.Icon.Warning,
                 "Tùy chọn từng nhóm dữ liệu: GUI EvdeNia → Máy chủ → Gỡ EvdeNia, hoặc dòng lệnh uninstall.");
@@ -214,7 +215,7 @@ sealed class SetupFlow
         var args = new List<string> { "uninstall", "--root", root, "--yes" }; args.Add(purge ? "--purge" : "--keep-data");
         // The final backup folder name is made from the current minute, e.g.
         // C:\EvdeNia-saoluu-20250101-0930 on the system drive.
-        if (purge) args.AddRange(["--final-backup", FinalBackupDirectory]);
+        if (purge) args.AddRange(["--final-backup", finalBackup]);
         var (code, lines) = Run(Path.Combine(stage, "EvdeNia.Agent.exe"), args);
         if (!options.Yes)
             Dialogs.Info(code == 0 ? "Đã gỡ EvdeNia" : "Gỡ chưa xong",
@@ -224,8 +225,8 @@ sealed class SetupFlow
     }
 
     /// <summary>
-    /// Each read makes a fresh name; the dialog text and the agent argument are built separately,
-    /// so the two can differ when the minute changes in between.
+    /// Each read makes a fresh name, so UninstallAsync reads it once and shows the agent the same
+    /// folder the dialog named.
     /// </summary>
     private static string FinalBackupDirectory => Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\", $"EvdeNia-saoluu-{DateTime.Now:yyyyMMdd-HHmm}");
 
