@@ -47,7 +47,7 @@ public sealed class JobTests : TempFolder
     void Install()
     {
         Leftover();
-        Assert.Equal(0, Run("", "--yes", "--root", Root, "--package", Package, "--agent-port", "5191").Code);
+        Assert.Equal(0, Run("1\n1\n", "--root", Root, "--package", Package, "--agent-port", "5191").Code);
     }
 
     [Fact]
@@ -160,13 +160,17 @@ public sealed class JobTests : TempFolder
     }
 
     [Fact]
-    public void UnsignedPackageRefusedAtThePromptStops()
+    public void UnsignedPackageIsRefusedWithoutConsent()
     {
         Leftover();
-        var (code, output) = Run("1\n0\n", "--root", Root, "--package", Package);
-        Assert.Equal(1, code);
-        Assert.Contains("Đã dừng – gói không có chữ ký.", output);
-        Assert.DoesNotContain("EvdeNia.Agent.exe", output);
+        var asked = Run("1\n0\n", "--root", Root, "--package", Package);
+        var unattended = Run("", "--yes", "--root", Root, "--package", Package);
+        foreach (var (code, output) in new[] { asked, unattended })
+        {
+            Assert.Equal(1, code);
+            Assert.Contains("Đã dừng – gói không có chữ ký.", output);
+            Assert.DoesNotContain("EvdeNia.Agent.exe", output);
+        }
     }
 
     [Fact]

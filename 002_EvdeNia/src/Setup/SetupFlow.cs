@@ -253,11 +253,11 @@ sealed class SetupFlow
         if (local != null && (requireNewerThan == null || ReleaseFeeds.IsNewer(local.Version, requireNewerThan)))
         {
             log.Write($"Dùng gói cạnh bộ cài: {Path.GetFileName(local.Zip)}" + (local.Signed ? " (chữ ký hợp lệ)" : " – KHÔNG CÓ CHỮ KÝ"));
-            // An unsigned local package needs explicit consent in interactive mode; with --yes it
-            // is used without asking.
-            if (!local.Signed && !options.Yes && !Dialogs.Confirm("Gói EvdeNia không có chữ ký",
+            // An unsigned local package needs explicit consent in interactive mode; with --yes no
+            // one is there to give it, so it is refused.
+            if (!local.Signed && (options.Yes || !Dialogs.Confirm("Gói EvdeNia không có chữ ký",
                     $"{Path.GetFileName(local.Zip)} không kèm tệp .release.json – không kiểm được nguồn gốc. Chỉ dùng gói tự đóng trên máy của mình.",
-                    "Vẫn cài", Dialogs.Icon.Warning))
+                    "Vẫn cài", Dialogs.Icon.Warning)))
                 throw new SetupException("Đã dừng – gói không có chữ ký.");
             return local;
         }
